@@ -1,0 +1,74 @@
+using System;
+using ixviLix;
+using UnityEngine;
+using Xunit;
+
+public class TrackingTests
+{
+    static dorvaTixPart StartedModule(Vector3 railAxis, float offset)
+    {
+        dorvaTixPart module = Host.BuildVessel(railAxis, offset);
+        module.OnStart(StartState.Flying);
+        return module;
+    }
+
+    [Theory]
+    [InlineData(0f, 0.05f, 0f, 0f, true)]
+    [InlineData(0.05f, 0f, 0f, 0f, false)]
+    [InlineData(0f, 0f, 0f, 1f, true)]
+    public void KnockedRailRecalibratesUnlessMovedAlongTheTrackedAxis(float dx, float dy, float dz, float degrees, bool recalibrates)
+    {
+        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        Host.Click(module, "CoM Trk On");
+        Run.Ticks(module, 3);
+        Assert.Equal(0, module.primaryAxis);
+
+        Part rail = module.part.parent;
+        rail.orgPos = rail.orgPos + new Vector3(dx, dy, dz);
+        double half = degrees * Math.PI / 360.0;
+        rail.orgRot = new Quaternion(0f, (float)Math.Sin(half), 0f, (float)Math.Cos(half));
+        bool probed = false;
+        for (int i = 0; i < 10; i++)
+        {
+            Host.Tick(module);
+            probed |= module.primaryAxis < 0;
+        }
+
+        Assert.Equal(recalibrates, probed);
+    }
+
+    [Fact]
+    public void SwitchingOffStopsTheRailAndRestoresItsSpeed()
+    {
+        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        MuMechServo rail = (MuMechServo)module.part.parent;
+        Host.Click(module, "CoM Trk On");
+        Run.Ticks(module, 3);
+        Assert.NotEqual(0, module.currentMovement);
+
+        Host.Click(module, "CoM Trk Off*");
+        float stoppedAt = module.part.orgPos.x;
+        Run.Ticks(module, 5);
+
+        Assert.Equal(0, module.currentMovement);
+        Assert.Equal(module.origRailSpeed, rail.keyTranslateSpeed);
+        Assert.Equal(stoppedAt, module.part.orgPos.x);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void NothingMovesWhileLockedOrNotTheActiveVessel(bool locked)
+    {
+        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        if (locked)
+            ((MuMechServo)module.part.parent).isRotationLock = true;
+        else
+            FlightGlobals.ActiveVessel = new Vessel();
+        Host.Click(module, "CoM Trk On");
+        Run.Ticks(module, 3);
+
+        Assert.Equal(0, module.currentMovement);
+        Assert.Equal(0.5f, module.part.orgPos.x);
+    }
+}
