@@ -1272,16 +1272,16 @@ namespace ixviLix
                         if (Math.Abs(LastPartPos[primaryAxis] - vesselCOM_LOCAL[primaryAxis]) > Math.Abs(partPos[primaryAxis] - vesselCOM_LOCAL[primaryAxis]))
                         {
                             if (partPos[primaryAxis] > vesselCOM_LOCAL[primaryAxis])
-                                primaryDirection = -MovementDir;
-                            else
                                 primaryDirection = MovementDir;
+                            else
+                                primaryDirection = -MovementDir;
                         }
                         else if (Math.Abs(LastPartPos[primaryAxis] - vesselCOM_LOCAL[primaryAxis]) < Math.Abs(partPos[primaryAxis] - vesselCOM_LOCAL[primaryAxis]))
                         {
                             if (partPos[primaryAxis] > vesselCOM_LOCAL[primaryAxis])
-                                primaryDirection = MovementDir;
-                            else
                                 primaryDirection = -MovementDir;
+                            else
+                                primaryDirection = MovementDir;
                         }
                         else
                         {

@@ -13,6 +13,72 @@ public class TrackingTests
     }
 
     [Theory]
+    [InlineData(1f, 0.5f)]
+    [InlineData(1f, -0.5f)]
+    [InlineData(-1f, 0.5f)]
+    [InlineData(-1f, -0.5f)]
+    public void ProbeTakesTheAxisThatMovedAndTheDirectionTowardTheCoM(float railDirection, float offset)
+    {
+        dorvaTixPart module = StartedModule(new Vector3(0f, 0f, railDirection), offset);
+        Host.Click(module, "CoM Trk On");
+        Run.Ticks(module, 2);
+        Assert.Equal(2, module.primaryAxis);
+
+        float before = Math.Abs(module.part.orgPos.z - module.vessel.localCoM.z);
+        Run.Ticks(module, 1);
+
+        Assert.True(Math.Abs(module.part.orgPos.z - module.vessel.localCoM.z) < before);
+    }
+
+    [Fact]
+    public void ProbeThatDidNotMoveTheRailFlipsAndProbesAgain()
+    {
+        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        Host.Click(module, "CoM Trk On");
+
+        module.FixedUpdate();
+        Assert.Equal(-1, module.currentMovement);
+        module.FixedUpdate();
+
+        Assert.Equal(-2, module.primaryAxis);
+        Assert.Equal(1, module.currentMovement);
+    }
+
+    [Theory]
+    [InlineData(0.5f)]
+    [InlineData(-0.5f)]
+    public void TrackingBringsThePartToRestAtTheCoM(float offset)
+    {
+        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), offset);
+        Host.Click(module, "CoM Trk On");
+        int ticks = 0;
+        do
+        {
+            Host.Tick(module);
+            ticks++;
+        } while (module.currentMovement != 0 && ticks < 1000);
+
+        Assert.Equal(0, module.currentMovement);
+        Assert.True(Math.Abs(module.part.orgPos.x - module.vessel.localCoM.x) < 0.0001f);
+    }
+
+    [Theory]
+    [InlineData(0.1f, 0.3f)]
+    [InlineData(0.002f, 0.03f)]
+    [InlineData(0.0003f, 0.003f)]
+    public void SpeedStepsDownAsThePartNearsTheCoM(float partX, float speed)
+    {
+        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        Host.Click(module, "CoM Trk On");
+        Run.Ticks(module, 2);
+
+        module.part.orgPos = new Vector3(partX, 1f, 0f);
+        Run.Ticks(module, 1);
+
+        Assert.Equal(speed, ((MuMechServo)module.part.parent).keyTranslateSpeed);
+    }
+
+    [Theory]
     [InlineData(0f, 0.05f, 0f, 0f, true)]
     [InlineData(0.05f, 0f, 0f, 0f, false)]
     [InlineData(0f, 0f, 0f, 1f, true)]
