@@ -10,12 +10,7 @@ dorvaTixPart module = Host.BuildVessel(new Vector3(1f, 0f, 0f), 0.5f);
 module.OnStart(StartState.Flying);
 Host.Click(module, "CoM Trk On");
 
-int ticks = 0;
-do
-{
-    Host.Tick(module);
-    ticks++;
-} while (module.currentMovement != 0 && ticks < 1000);
+int ticks = Host.TickUntilStopped(module, 1000);
 
 Console.WriteLine("after " + ticks + " ticks: part " + module.part.orgPos + ", CoM " + module.vessel.findLocalCenterOfMass());
 Host.Click(module, "CoM Trk Off*");
@@ -64,6 +59,20 @@ public static class Host
         module.FixedUpdate();
         foreach (MuMechServo servo in module.vessel.parts.OfType<MuMechServo>())
             servo.FixedUpdate();
+    }
+
+    /// <summary>
+    /// Ticks until the module has stopped the rail, or cap ticks have run; returns how many ran.
+    /// </summary>
+    public static int TickUntilStopped(dorvaTixPart module, int cap)
+    {
+        int ticks = 0;
+        do
+        {
+            Tick(module);
+            ticks++;
+        } while (module.currentMovement != 0 && ticks < cap);
+        return ticks;
     }
 
     /// <summary>

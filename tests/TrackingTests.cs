@@ -51,12 +51,7 @@ public class TrackingTests
     {
         dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), offset);
         Host.Click(module, "CoM Trk On");
-        int ticks = 0;
-        do
-        {
-            Host.Tick(module);
-            ticks++;
-        } while (module.currentMovement != 0 && ticks < 1000);
+        Host.TickUntilStopped(module, 1000);
 
         Assert.Equal(0, module.currentMovement);
         Assert.True(Math.Abs(module.part.orgPos.x - module.vessel.localCoM.x) < 0.0001f);
