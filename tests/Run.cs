@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ixviLix;
+using UnityEngine;
 using Xunit;
 
 // The module and the stand-in share statics (the active vessel, standard output), so the tests run
@@ -26,6 +27,16 @@ static class Run
             Console.SetOut(output);
         }
         return log.ToString();
+    }
+
+    /// <summary>
+    /// The example's vessel, with the module started in flight.
+    /// </summary>
+    public static dorvaTixPart StartedModule(Vector3 railAxis, float offset)
+    {
+        dorvaTixPart module = Host.BuildVessel(railAxis, offset);
+        module.OnStart(StartState.Flying);
+        return module;
     }
 
     public static void Ticks(dorvaTixPart module, int count)

@@ -4,13 +4,6 @@ using Xunit;
 
 public class SwitchTests
 {
-    static dorvaTixPart StartedModule()
-    {
-        dorvaTixPart module = Host.BuildVessel(new Vector3(1f, 0f, 0f), 0.5f);
-        module.OnStart(StartState.Flying);
-        return module;
-    }
-
     static void AssertTracking(dorvaTixPart module, bool on)
     {
         Assert.Equal(on, module.trackCoM);
@@ -21,7 +14,7 @@ public class SwitchTests
     [Fact]
     public void MenuEventsSwitchTrackingAndOffClearsCalibration()
     {
-        dorvaTixPart module = StartedModule();
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
 
         Host.Click(module, "CoM Trk On");
         AssertTracking(module, true);
@@ -36,7 +29,7 @@ public class SwitchTests
     [Fact]
     public void ActionGroupsSwitchTracking()
     {
-        dorvaTixPart module = StartedModule();
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
         KSPActionParam param = new KSPActionParam(KSPActionGroup.None, KSPActionType.Activate);
 
         module.ToggleCoMTrk(param);

@@ -5,13 +5,6 @@ using Xunit;
 
 public class TrackingTests
 {
-    static dorvaTixPart StartedModule(Vector3 railAxis, float offset)
-    {
-        dorvaTixPart module = Host.BuildVessel(railAxis, offset);
-        module.OnStart(StartState.Flying);
-        return module;
-    }
-
     [Theory]
     [InlineData(1f, 0.5f)]
     [InlineData(1f, -0.5f)]
@@ -19,7 +12,7 @@ public class TrackingTests
     [InlineData(-1f, -0.5f)]
     public void ProbeTakesTheAxisThatMovedAndTheDirectionTowardTheCoM(float railDirection, float offset)
     {
-        dorvaTixPart module = StartedModule(new Vector3(0f, 0f, railDirection), offset);
+        dorvaTixPart module = Run.StartedModule(new Vector3(0f, 0f, railDirection), offset);
         Host.Click(module, "CoM Trk On");
         Run.Ticks(module, 2);
         Assert.Equal(2, module.primaryAxis);
@@ -33,7 +26,7 @@ public class TrackingTests
     [Fact]
     public void ProbeThatDidNotMoveTheRailFlipsAndProbesAgain()
     {
-        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
         Host.Click(module, "CoM Trk On");
 
         module.FixedUpdate();
@@ -49,7 +42,7 @@ public class TrackingTests
     [InlineData(-0.5f)]
     public void TrackingBringsThePartToRestAtTheCoM(float offset)
     {
-        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), offset);
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), offset);
         Host.Click(module, "CoM Trk On");
         Host.TickUntilStopped(module, 1000);
 
@@ -63,7 +56,7 @@ public class TrackingTests
     [InlineData(0.0003f, 0.003f)]
     public void SpeedStepsDownAsThePartNearsTheCoM(float partX, float speed)
     {
-        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
         Host.Click(module, "CoM Trk On");
         Run.Ticks(module, 2);
 
@@ -79,7 +72,7 @@ public class TrackingTests
     [InlineData(0f, 0f, 0f, 1f, true)]
     public void KnockedRailRecalibratesUnlessMovedAlongTheTrackedAxis(float dx, float dy, float dz, float degrees, bool recalibrates)
     {
-        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
         Host.Click(module, "CoM Trk On");
         Run.Ticks(module, 3);
         Assert.Equal(0, module.primaryAxis);
@@ -101,7 +94,7 @@ public class TrackingTests
     [Fact]
     public void SwitchingOffStopsTheRailAndRestoresItsSpeed()
     {
-        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
         MuMechServo rail = (MuMechServo)module.part.parent;
         Host.Click(module, "CoM Trk On");
         Run.Ticks(module, 3);
@@ -121,7 +114,7 @@ public class TrackingTests
     [InlineData(false)]
     public void NothingMovesWhileLockedOrNotTheActiveVessel(bool locked)
     {
-        dorvaTixPart module = StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
+        dorvaTixPart module = Run.StartedModule(new Vector3(1f, 0f, 0f), 0.5f);
         if (locked)
             ((MuMechServo)module.part.parent).isRotationLock = true;
         else
