@@ -33,7 +33,7 @@ namespace ixviLix
         //////////////////////
 
         static Vector3 lastAlmostEqualResult;
-        static float lastAmlostEqualAngle;
+        static float lastAlmostEqualAngle;
         /// <summary>
         /// The per-axis difference is left in lastAlmostEqualResult for logging. ignoreAxis set to
         /// 0, 1 or 2 leaves that axis out of the check, and any other value checks all three.
@@ -60,15 +60,15 @@ namespace ixviLix
         }
 
         /// <summary>
-        /// The angle is left in lastAmlostEqualAngle for logging. It is in degrees, as
+        /// The angle is left in lastAlmostEqualAngle for logging. It is in degrees, as
         /// Quaternion.Angle returns.
         /// </summary>
         public static bool QuaternionAngleAlmostEqual(Quaternion q1, Quaternion q2, float precisionDegrees)
         {
             bool equal = true;
 
-            lastAmlostEqualAngle = Quaternion.Angle(q1, q2);
-            if (lastAmlostEqualAngle > precisionDegrees)
+            lastAlmostEqualAngle = Quaternion.Angle(q1, q2);
+            if (lastAlmostEqualAngle > precisionDegrees)
             {
                 equal = false;
             }
@@ -1337,7 +1337,7 @@ namespace ixviLix
 
                     if (!(QuaternionAngleAlmostEqual(parentStartRot, parentRail.orgRot, 0.1f)))
                     {
-                        Debug.Log("dorvaTix Parent Rotation Changed " + lastAmlostEqualAngle);
+                        Debug.Log("dorvaTix Parent Rotation Changed " + lastAlmostEqualAngle);
                         parentStartRot = parentRail.orgRot;
                         reset = true;
                     }
