@@ -1238,23 +1238,20 @@ namespace ixviLix
                     // rail moved the part during one tick of motion in MovementDir.
                     deltaV = LastPartPos - partPos;
 
-                    int i = 0;
                     int axis = 0;
                     // Finds the axis with the largest absolute movement. For example, a delta of
                     // (0.0002, 0.004, -0.0001) picks axis 1 with maxDelta 0.004.
-                    float maxDelta = Math.Abs(deltaV[i]);
+                    float maxDelta = Math.Abs(deltaV[0]);
 
-                    i = 1;
-                    if (Math.Abs(deltaV[i]) > maxDelta)
+                    if (Math.Abs(deltaV[1]) > maxDelta)
                     {
-                        maxDelta = Math.Abs(deltaV[i]);
+                        maxDelta = Math.Abs(deltaV[1]);
                         axis = 1;
                     }
 
-                    i = 2;
-                    if (Math.Abs(deltaV[i]) > maxDelta)
+                    if (Math.Abs(deltaV[2]) > maxDelta)
                     {
-                        maxDelta = Math.Abs(deltaV[i]);
+                        maxDelta = Math.Abs(deltaV[2]);
                         axis = 2;
                     }
 
@@ -1321,7 +1318,7 @@ namespace ixviLix
 
                 // The parent drift check runs only once every 10 physics ticks to keep the cost
                 // down. Note the pre-increment inside the condition.
-                if ((SkipCalibrateCheck = SkipCalibrateCheck + 1) >= 10)
+                if (++SkipCalibrateCheck >= 10)
                 {
                     SkipCalibrateCheck = 0;
 
