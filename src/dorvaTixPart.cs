@@ -1325,14 +1325,14 @@ namespace ixviLix
                     bool reset = false;
 
                     // Make sure the parents hasn't been hit.
-                    if (!(VectorPosAlmostEqual(parentStartPos, parentRail.orgPos, 0.01f, primaryAxis)))
+                    if (!VectorPosAlmostEqual(parentStartPos, parentRail.orgPos, 0.01f, primaryAxis))
                     {
                         Debug.Log("dorvaTix Parent Position Changed (" + lastAlmostEqualResult.x + ", " + lastAlmostEqualResult.y + ", " + lastAlmostEqualResult.z + ")");
                         parentStartPos = parentRail.orgPos;
                         reset = true;
                     }
 
-                    if (!(QuaternionAngleAlmostEqual(parentStartRot, parentRail.orgRot, 0.1f)))
+                    if (!QuaternionAngleAlmostEqual(parentStartRot, parentRail.orgRot, 0.1f))
                     {
                         Debug.Log("dorvaTix Parent Rotation Changed " + lastAlmostEqualAngle);
                         parentStartRot = parentRail.orgRot;
